@@ -121,7 +121,7 @@ namespace PririTix.Common
                 {
                     while (reader.Read())
                     {
-                        if (reader.IsStartElement())
+                        if (reader.IsStartElement() && !reader.IsEmptyElement)
                         {
                             if (reader.Name.Equals("ip"))
                             {
