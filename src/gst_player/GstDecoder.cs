@@ -257,6 +257,7 @@ namespace PririTix.gst_player
 
         public void Release()
         {
+            if (Pipeline != null) Pipeline.SetState(State.Null);
             if (AppSource != null) AppSource.Unref();
             if (AppSink != null) AppSink.Unref();            
             if (Pipeline != null) Pipeline.Unref();
@@ -306,6 +307,8 @@ namespace PririTix.gst_player
                         isLinking = teeElement.Link(recordingQueue);
                         if (isLinking)
                         {
+                            // start the branch itself: it does not always follow the pipeline's state change
+                            recordingBranch.SetState(State.Playing);
                             IsRecording = isLinking;
                             if (RecordStateChanged != null)
                                 RecordStateChanged(this, IsRecording);
@@ -339,6 +342,8 @@ namespace PririTix.gst_player
                     // remove recording branch from pipeline
                     if (isRecordingBranchAdded)
                         isRecordingBranchAdded = !((Bin)Pipeline).Remove(recordingBranch);
+                    // stop the removed branch: filesink writes out and closes the recording
+                    recordingBranch.SetState(State.Null);
                     // mark recording was disabled
                     IsRecording = false;
                     if (RecordStateChanged != null)
