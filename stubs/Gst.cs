@@ -253,6 +253,11 @@ namespace Gst
             Native.gst_bus_add_signal_watch(Handle);
         }
 
+        public void RemoveSignalWatch()
+        {
+            Native.gst_bus_remove_signal_watch(Handle);
+        }
+
         public void EnableSyncMessageEmission()
         {
             Native.gst_bus_enable_sync_message_emission(Handle);
@@ -476,6 +481,8 @@ namespace Gst
         public static extern bool gst_bin_remove(IntPtr bin, IntPtr element);
         [DllImport(Gst)]
         public static extern void gst_bus_add_signal_watch(IntPtr bus);
+        [DllImport(Gst)]
+        public static extern void gst_bus_remove_signal_watch(IntPtr bus);
         [DllImport(Gst)]
         public static extern void gst_bus_enable_sync_message_emission(IntPtr bus);
         [DllImport(Gst)]

@@ -96,7 +96,11 @@ namespace PririTix.gst_player
         /// <returns>Output frame buffer</returns>
         public Byte[] GetOutputFrame()
         {
-            return RGB_output_buffer;
+            //copied under the mutex: the pipeline fills the output buffer in place
+            LockRGBBuffer();
+            Byte[] frame = (Byte[])RGB_output_buffer?.Clone();
+            UnLockRGBBuffer();
+            return frame;
         }
 
 
@@ -179,6 +183,10 @@ namespace PririTix.gst_player
 
         public void SetPipeline(string gstPipeline, bool initialInit)
         {
+            //stop and release the pipeline set before
+            if (Pipeline != null)
+                Release();
+
             //create new pipeline
             try
             {
@@ -250,6 +258,7 @@ namespace PririTix.gst_player
             Pipeline.SetState(State.Playing);
 
             // pipeline was restarted, no recording
+            isRecordingBranchAdded = false;
             IsRecording = false; ;
             if (RecordStateChanged != null)
                 RecordStateChanged(this, IsRecording); ;
@@ -261,8 +270,16 @@ namespace PririTix.gst_player
             if (AppSource != null) AppSource.Unref();
             if (AppSink != null) AppSink.Unref();            
             if (Pipeline != null) Pipeline.Unref();
+            if (GstBus != null)
+            {
+                GstBus.RemoveSignalWatch();
+                GstBus.Message -= Bus_Message;
+                GstBus.SyncMessage -= Bus_SyncMessage;
+            }
             if (GstBus != null) GstBus.Unref();
             if (mSvgOverlay != null) mSvgOverlay.Unref();
+            // released: nothing is left to push to or to release again
+            AppSource = null; AppSink = null; Pipeline = null; GstBus = null; mSvgOverlay = null;
             // clean up any resources being used.
             GC.Collect();
         }
@@ -287,7 +304,7 @@ namespace PririTix.gst_player
             try
             {
                 Element teeElement = ((Bin)Pipeline).GetByName("t");
-                if (teeElement != null)
+                if (teeElement != null && !isRecordingBranchAdded)
                 {
                     // pause pipeline, do adjustments, resume pipeline..
                     Pipeline.SetState(State.Paused);
@@ -332,7 +349,7 @@ namespace PririTix.gst_player
             try
             {
                 Element teeElement = ((Bin)Pipeline).GetByName("t");
-                if (teeElement != null)
+                if (teeElement != null && isRecordingBranchAdded)
                 {
                     // pause pipeline, do adjustments, resume pipeline..
                     Pipeline.SetState(State.Paused);

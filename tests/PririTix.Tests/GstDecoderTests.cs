@@ -13,11 +13,13 @@ namespace PririTix.Tests
         [Fact]
         public void EachFrameLandsInTheOutputBufferAndTheSizeFollowsTheStream()
         {
-            GstDecoder decoder = new GstDecoder("appsrc name=source caps=video/x-raw,format=RGB,width=4,height=2,framerate=0/1 ! videoconvert ! video/x-raw,format=RGB ! appsink name=sink", IntPtr.Zero);
+            GstDecoder decoder = new GstDecoder("appsrc name=source caps=video/x-raw,format=RGB,width=4,height=2,framerate=0/1 ! tee name=t ! videoconvert ! video/x-raw,format=RGB ! appsink name=sink", IntPtr.Zero);
             int resolutionChanges = 0;
             decoder.ResolutionChanged += (s, e) => resolutionChanges++;
             byte[] frame = Enumerable.Range(1, 4 * 2 * 3).Select(i => (byte)(i * 10)).ToArray();
 
+            // nothing recorded yet: nothing to disable, and the video goes on
+            Assert.False(decoder.RecordDisable());
             Assert.True(decoder.PushBuffer(frame));
 
             Assert.True(VideoControlTests.Until(() => frame.SequenceEqual(decoder.GetOutputFrame())));
@@ -25,6 +27,13 @@ namespace PririTix.Tests
             Assert.Equal(4, decoder.get_frame_width);
             Assert.Equal(2, decoder.get_frame_height);
             Assert.Equal((ulong)frame.Length, decoder.frame_buffer_size);
+
+            // a frame taken stays as it was while the next one comes in
+            byte[] taken = decoder.GetOutputFrame();
+            byte[] next = frame.Reverse().ToArray();
+            Assert.True(decoder.PushBuffer(next));
+            Assert.True(VideoControlTests.Until(() => next.SequenceEqual(decoder.GetOutputFrame())));
+            Assert.Equal(frame, taken);
             decoder.Release();
         }
 
@@ -38,6 +47,8 @@ namespace PririTix.Tests
 
             Assert.True(decoder.RecordEnable());
             Assert.True(decoder.IsRecording);
+            // already recording: a second start changes nothing
+            Assert.False(decoder.RecordEnable());
             // a live stream keeps coming
             string file = null;
             Assert.True(VideoControlTests.Until(() => decoder.PushBuffer(new byte[4096]) &&
@@ -56,8 +67,20 @@ namespace PririTix.Tests
             Assert.Equal(length, new FileInfo(file).Length);
             Assert.False(decoder.IsRecording);
             Assert.Equal(new[] { true, false }, states);
-            decoder.Release();
             File.Delete(file);
+
+            // a new pipeline stops the one before, which writes out its recording; recording starts again
+            Assert.True(decoder.RecordEnable());
+            decoder.PushBuffer(last);
+            Thread.Sleep(300);
+            file = Directory.GetFiles(ConnectionManager.GetRecordingsPath, "rec_*.ts").Except(before).Single();
+            decoder.SetPipeline("appsrc name=source ! tee name=t ! queue ! fakesink", false);
+            Assert.Equal(last, File.ReadAllBytes(file));
+            Assert.False(decoder.IsRecording);
+            Assert.True(decoder.RecordEnable());
+            decoder.Release();
+            foreach (string recording in Directory.GetFiles(ConnectionManager.GetRecordingsPath, "rec_*.ts").Except(before))
+                File.Delete(recording);
         }
 
         [Fact]
