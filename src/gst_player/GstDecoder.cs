@@ -275,8 +275,8 @@ namespace PririTix.gst_player
                 GstBus.RemoveSignalWatch();
                 GstBus.Message -= Bus_Message;
                 GstBus.SyncMessage -= Bus_SyncMessage;
+                GstBus.Unref();
             }
-            if (GstBus != null) GstBus.Unref();
             if (mSvgOverlay != null) mSvgOverlay.Unref();
             // released: nothing is left to push to or to release again
             AppSource = null; AppSink = null; Pipeline = null; GstBus = null; mSvgOverlay = null;
