@@ -49,22 +49,22 @@ namespace PririTix.Common
                     nameof(key), AesKeySize));
             }
 
-            AesCryptoServiceProvider aesCryptoServiceProvider = new AesCryptoServiceProvider();
-            aesCryptoServiceProvider.Key = key;
-            aesCryptoServiceProvider.Mode = CipherMode.CBC;
-            aesCryptoServiceProvider.Padding = PaddingMode.PKCS7;
-            using (AesCryptoServiceProvider aesProvider = aesCryptoServiceProvider)
+            AesCryptoServiceProvider aesProvider = new AesCryptoServiceProvider();
+            aesProvider.Key = key;
+            aesProvider.Mode = CipherMode.CBC;
+            aesProvider.Padding = PaddingMode.PKCS7;
+            using (aesProvider)
             {
                 byte[] IV = aesProvider.IV;
                 using (ICryptoTransform encryptTransform = aesProvider.CreateEncryptor(aesProvider.Key, IV))
                 {
                     using (MemoryStream encryptedStream = new MemoryStream())
                     {
-                        using (CryptoStream encryptStream = new CryptoStream((Stream)encryptedStream, encryptTransform, CryptoStreamMode.Write))
+                        using (CryptoStream encryptStream = new CryptoStream(encryptedStream, encryptTransform, CryptoStreamMode.Write))
                         {
-                            using (BinaryWriter encryptWriter = new BinaryWriter((Stream)encryptStream))
+                            using (BinaryWriter encryptWriter = new BinaryWriter(encryptStream))
                             {
-                                encryptedStream.Write(IV, 0, 16);
+                                encryptedStream.Write(IV, 0, IV.Length);
                                 encryptWriter.Write(data);
                                 encryptStream.FlushFinalBlock();
                             }
@@ -89,27 +89,27 @@ namespace PririTix.Common
                     nameof(key), AesKeySize));
             }
 
-            AesCryptoServiceProvider aesProvider1 = new AesCryptoServiceProvider();
-            aesProvider1.Key = key;
-            aesProvider1.Mode = CipherMode.CBC;
-            aesProvider1.Padding = PaddingMode.PKCS7;
-            using (AesCryptoServiceProvider aesProvider2 = aesProvider1)
+            AesCryptoServiceProvider aesProvider = new AesCryptoServiceProvider();
+            aesProvider.Key = key;
+            aesProvider.Mode = CipherMode.CBC;
+            aesProvider.Padding = PaddingMode.PKCS7;
+            using (aesProvider)
             {
-                byte[] Vector = new byte[16];
-                Array.Copy(data, 0, Vector, 0, Vector.Length);
-                using (MemoryStream encryptedStream = new MemoryStream())
+                byte[] IV = new byte[16];
+                Array.Copy(data, 0, IV, 0, IV.Length);
+                using (MemoryStream decryptedStream = new MemoryStream())
                 {
-                    using (CryptoStream encryptStream = new CryptoStream(
-                        (Stream)encryptedStream,
-                        aesProvider2.CreateDecryptor(aesProvider2.Key, Vector),
+                    using (CryptoStream decryptStream = new CryptoStream(
+                        decryptedStream,
+                        aesProvider.CreateDecryptor(aesProvider.Key, IV),
                         CryptoStreamMode.Write))
                     {
-                        using (BinaryWriter encryptWriter = new BinaryWriter((Stream)encryptStream))
+                        using (BinaryWriter decryptWriter = new BinaryWriter(decryptStream))
                         {
-                            encryptWriter.Write(data, Vector.Length, data.Length - Vector.Length);
+                            decryptWriter.Write(data, IV.Length, data.Length - IV.Length);
                         }
                     }
-                    return encryptedStream.ToArray();
+                    return decryptedStream.ToArray();
                 }
             }
         }
