@@ -46,9 +46,9 @@ namespace PririTix.Common
 
             using (System.Net.WebResponse resp = req.GetResponse())
             {
-                using (System.IO.StreamReader strrd = new System.IO.StreamReader(resp.GetResponseStream()))
+                using (System.IO.StreamReader reader = new System.IO.StreamReader(resp.GetResponseStream()))
                 {
-                    availableVersion = new Version(strrd.ReadLine());
+                    availableVersion = new Version(reader.ReadLine());
                     if (currentVersion < availableVersion)
                         isUpdateAvailable = true;
 
@@ -147,11 +147,11 @@ namespace PririTix.Common
 
             try
             {
-                using (System.Net.WebClient Client = new System.Net.WebClient())
+                using (System.Net.WebClient client = new System.Net.WebClient())
                 {
-                    System.Uri URL = new System.Uri(updateURLFile);
+                    System.Uri url = new System.Uri(updateURLFile);
                     string tempPath = System.IO.Path.GetTempPath();
-                    Client.DownloadFile(URL, @tempPath + System.IO.Path.DirectorySeparatorChar + _updateFile); // Download the file 
+                    client.DownloadFile(url, tempPath + System.IO.Path.DirectorySeparatorChar + _updateFile); // Download the file 
                 }
 
                 return true;
@@ -164,14 +164,14 @@ namespace PririTix.Common
 
         private void runUpdate()
         {
-            Process updtProcess = new Process();
+            Process updateProcess = new Process();
             string tempPath = System.IO.Path.GetTempPath();
 
-            updtProcess.StartInfo.FileName = tempPath + System.IO.Path.DirectorySeparatorChar + _updateFile;
+            updateProcess.StartInfo.FileName = tempPath + System.IO.Path.DirectorySeparatorChar + _updateFile;
 
             try
             {
-                updtProcess.Start();
+                updateProcess.Start();
             }
             catch
             {
