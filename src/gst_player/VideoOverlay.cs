@@ -91,7 +91,7 @@ namespace PririTix.gst_player
 
                 if (drawHUD)
                 {  
-                    DrawHorizonOverlay((float)overlayState.uavRoll, (float)overlayState.uavPitch, (float)overlayState.uavYaw);
+                    DrawHorizonOverlay(overlayState.uavRoll, overlayState.uavPitch, overlayState.uavYaw);
                     DrawAltimeter(overlayState.uavAlt, fontsize);
                     DrawSpeedIndicator(overlayState.uavAirspeed, fontsize);
                 }
@@ -111,18 +111,18 @@ namespace PririTix.gst_player
 					DrawTextLine("BAT: " + overlayState.uavBatRemaining.ToString("0").Replace(',', '.') + " %", x, ystep += lineSpacing, fontsize); // Remaining battery energy
 
 					ystep = 0;
-					x = (int)((float)frameWidth * 0.25f);
+					x = (int)(frameWidth * 0.25f);
                     DrawTextLine("ASPD: " + overlayState.uavAirspeed.ToString("0.00").Replace(',', '.') + " m/s", x, ystep += lineSpacing, fontsize); // Airspeed
                     DrawTextLine("DIST: " + overlayState.uavDistanceToHome.ToString("0").Replace(',', '.') + " m", x, ystep += lineSpacing, fontsize);
 					DrawTextLine("HEAD: " + overlayState.uavYaw.ToString("0.0").Replace(',', '.'), x, ystep += lineSpacing, fontsize); // Heading (yaw)
 
 					ystep = 0;
-					x = (int)((float)frameWidth * 0.55f);
+					x = (int)(frameWidth * 0.55f);
 					DrawTextLine("LAT:" + overlayState.targetLat.ToString("0.00000").Replace(',', '.'), x, ystep += lineSpacing, fontsize); // Target Latitude in WGS84
 					DrawTextLine("LON:" + overlayState.targetLon.ToString("0.00000").Replace(',', '.'), x, ystep += lineSpacing, fontsize); // Target Longitude in WGS84
 					
 					ystep = 0;
-					x = (int)((float)frameWidth * 0.8f);
+					x = (int)(frameWidth * 0.8f);
 					
                     if(overlayState.fov != 0)
 					{
@@ -271,7 +271,7 @@ namespace PririTix.gst_player
 			float lineStep = (lineYHeight * 2) / (float)numberOfLineSteps;
 
 			// define min and max values to be shown
-			float minMapY = value - ((float)numberOfLineSteps * 0.5f); // minimum value is the numbers left on top
+			float minMapY = value - (numberOfLineSteps * 0.5f); // minimum value is the numbers left on top
 			float minY = centerY - lineYHeight;
 
 			float lineX = centerX + lineWidth;
@@ -379,7 +379,7 @@ namespace PririTix.gst_player
 			float lineStep = (lineYHeight * 2) / (float)numberOfLineSteps;
 
 			// define min and max values to be shown
-			float minMapY = value - ((float)numberOfLineSteps * 0.5f); // minimum value is the numbers left on top
+			float minMapY = value - (numberOfLineSteps * 0.5f); // minimum value is the numbers left on top
 			float minY = centerY - lineYHeight;
 
 			float lineX = centerX - lineWidth;
@@ -438,7 +438,7 @@ namespace PririTix.gst_player
 
             c.Fill = new SvgColourServer(color == null ? Color.White : (Color)color);
 		    c.Stroke = new SvgColourServer(color == null ? Color.White : (Color)color);
-			c.StrokeWidth = 2;
+			c.StrokeWidth = STROKE_WIDTH;
 
 			elements.Add(c);
 
@@ -453,7 +453,7 @@ namespace PririTix.gst_player
 
 			c.Fill = new SvgColourServer(Color.White);
 			c.Stroke = new SvgColourServer(Color.White);
-			c.StrokeWidth = 2;
+			c.StrokeWidth = STROKE_WIDTH;
 
 			elements.Add(c);
 		}
@@ -470,13 +470,13 @@ namespace PririTix.gst_player
 			{
 				X = x-crossSize,
                 Y = y-crossSize,
-				Width = 64,
-				Height = 64
+				Width = TRACKER_ICON_SIZE,
+				Height = TRACKER_ICON_SIZE
 			};
 
 			c.Fill = new SvgColourServer(Color.Transparent);
 			c.Stroke = new SvgColourServer(Color.Yellow);
-			c.StrokeWidth = 2;
+			c.StrokeWidth = STROKE_WIDTH;
 
 			elements.Add(c);
 		}
