@@ -259,9 +259,9 @@ namespace PririTix.gst_player
 
             // pipeline was restarted, no recording
             isRecordingBranchAdded = false;
-            IsRecording = false; ;
+            IsRecording = false;
             if (RecordStateChanged != null)
-                RecordStateChanged(this, IsRecording); ;
+                RecordStateChanged(this, IsRecording);
         } // SetPipeline
 
         public void Release()
