@@ -89,7 +89,7 @@ namespace PririTix.Common
                 writer.WriteElementString("draw_hud", profile.DrawHUD.ToString());
                 writer.WriteElementString("pilot_angle", profile.PilotAngle.ToString());
 
-                writer.WriteElementString("last_preset", (profile.PresetName == null) ? "Default" : profile.PresetName.ToString());
+                writer.WriteElementString("last_preset", (profile.PresetName == null) ? "Default" : profile.PresetName);
 
                 writer.WriteEndElement();
                 writer.Flush();
