@@ -315,8 +315,7 @@ namespace PririTix.gst_player
                     ((Bin)recordingBranch).GetByName("filesink").SetProperty("location", new GLib.Value(GetRecordingPath()));
                     recordingQueue = ((Bin)recordingBranch).GetByName("queue_record");
                     // add recording branch
-                    if (!isRecordingBranchAdded)
-                        isRecordingBranchAdded = ((Bin)Pipeline).Add(recordingBranch);
+                    isRecordingBranchAdded = ((Bin)Pipeline).Add(recordingBranch);
                     // link to tee
                     bool isLinking = false;
                     if (isRecordingBranchAdded)
@@ -357,8 +356,7 @@ namespace PririTix.gst_player
                     // deassemble recording branch: queue -> filesink
                     teeElement.Unlink(recordingQueue);
                     // remove recording branch from pipeline
-                    if (isRecordingBranchAdded)
-                        isRecordingBranchAdded = !((Bin)Pipeline).Remove(recordingBranch);
+                    isRecordingBranchAdded = !((Bin)Pipeline).Remove(recordingBranch);
                     // stop the removed branch: filesink writes out and closes the recording
                     recordingBranch.SetState(State.Null);
                     // mark recording was disabled
